@@ -73,6 +73,10 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
             AppRoleManager roleManager = HttpContext.GetOwinContext().Get<AppRoleManager>();
             AppUserManager userManager = HttpContext.GetOwinContext().GetUserManager<AppUserManager>();
             IdentityRole role = await roleManager.FindByIdAsync(id).ConfigureAwait(false);
+            if (role == null)
+            {
+                return RedirectToAction("Index");
+            }
 
             IDictionary<AppUser, bool> userToIsInRoleMapping = await GetMembersForRole(userManager, role).ConfigureAwait(false);
 
@@ -92,6 +96,11 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
             AppRoleManager roleManager = HttpContext.GetOwinContext().Get<AppRoleManager>();
             AppUserManager userManager = HttpContext.GetOwinContext().GetUserManager<AppUserManager>();
             IdentityRole role = await roleManager.FindByIdAsync(model.RoleId).ConfigureAwait(false);
+            if (role == null)
+            {
+                ModelState.AddModelError("", "Role Not Found");
+                return RedirectToAction("Index");
+            }
 
             bool isValid = ModelState.IsValid;
             if (!isValid || !Regex.IsMatch(model.RoleName, "^[a-zA-Z][a-zA-Z0-9]{0,19}$"))

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -12,7 +11,6 @@ namespace PortableLicenseWeb.Tests;
 // Each test is a browser on the site that ./start serves.
 public class AdminTests
 {
-    private static readonly string AdminPassword = Regex.Match(File.ReadAllText("../../../../src/Web.config"), "AdminPassword\" value=\"(.*?)\"").Groups[1].Value;
     private readonly HttpClient _client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/Admin/") };
 
     [Fact]
@@ -70,6 +68,8 @@ public class AdminTests
         Assert.Matches(role + "x</td>\\s*<td>" + user + "<", await Get("Role"));
         await Post("Role/Edit/" + roleId, "RoleId=" + roleId, "RoleName=" + role + "x", "IdsToRemove=" + userId);
         Assert.Matches(role + "x</td>\\s*<td><", await Get("Role"));
+        Assert.Contains("<h1>Roles</h1>", await Get("Role/Edit/x"));
+        Assert.Contains("Role Not Found", await Post("Role/Edit/" + roleId, "RoleId=x"));
     }
 
     [Fact]
@@ -91,7 +91,7 @@ public class AdminTests
         return WebUtility.HtmlDecode(await (await _client.PostAsync(url, form)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
     }
 
-    private Task<string> LogIn(string name = "admin", string password = null) => Post("/Account/Login", "userName=" + name, "password=" + (password ?? AdminPassword));
+    private Task<string> LogIn(string name = "admin", string password = "ChangeMe2026") => Post("/Account/Login", "userName=" + name, "password=" + password);
 
     private async Task<string> IdOf(string url, string name) => Regex.Match(await Get(url), "<td>" + name + "</td>.*?/Edit/(.*?)\"", RegexOptions.Singleline).Groups[1].Value;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using Microsoft.AspNet.Identity.Owin;
@@ -18,7 +17,7 @@ namespace PortableLicenseWeb.Controllers
         [ValidateAntiForgeryToken]
         public async Task<ActionResult> Login(string userName, string password, string returnUrl)
         {
-            AppUser user = await HttpContext.GetOwinContext().GetUserManager<AppUserManager>().FindAsync(userName, password).ConfigureAwait(false);
+            AppUser user = await HttpContext.GetOwinContext().GetUserManager<AppUserManager>().FindAsync(userName, password);
             if (user == null)
             {
                 ModelState.AddModelError("", "Invalid name or password.");
