@@ -28,9 +28,7 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
         [ValidateAntiForgeryToken]
         public async Task<ActionResult> Create([Required] RoleCreateModel model)
         {
-            bool isValid = ModelState.IsValid;
-
-            if (!isValid || !Regex.IsMatch(model.Name, "^[a-zA-Z][a-zA-Z0-9]{0,19}$"))
+            if (!ModelState.IsValid || !Regex.IsMatch(model.Name, "^[a-zA-Z][a-zA-Z0-9]{0,19}$"))
             {
                 ModelState.AddModelError("", "Invalid role name. Use a combination of 1 to 20 letters and digits.");
                 return View(model);
@@ -102,8 +100,7 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
                 return RedirectToAction("Index");
             }
 
-            bool isValid = ModelState.IsValid;
-            if (!isValid || !Regex.IsMatch(model.RoleName, "^[a-zA-Z][a-zA-Z0-9]{0,19}$"))
+            if (!ModelState.IsValid || !Regex.IsMatch(model.RoleName, "^[a-zA-Z][a-zA-Z0-9]{0,19}$"))
             {
                 ModelState.AddModelError("", string.Join(" ", ModelState.Select(x => x.Value)));
                 ModelState.AddModelError("", "Invalid role name. Use a combination of 1 to 20 letters and digits.");
