@@ -112,10 +112,10 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
             user.UserName = userName;
             user.Email = email;
 
-            IdentityResult validUseResult = await _userValidator.ValidateAsync(userManager, user).ConfigureAwait(false);
-            if (!validUseResult.Succeeded)
+            IdentityResult userValidationResult = await _userValidator.ValidateAsync(userManager, user).ConfigureAwait(false);
+            if (!userValidationResult.Succeeded)
             {
-                AddErrors(validUseResult);
+                AddErrors(userValidationResult);
             }
 
             bool validPassword = true;
@@ -144,7 +144,7 @@ namespace PortableLicenseWeb.Areas.Admin.Controllers
                 validPassword = passwordResult.Succeeded && passwordValidationResult.Succeeded;
             }
 
-            if (!(validUseResult.Succeeded && validPassword))
+            if (!(userValidationResult.Succeeded && validPassword))
             {
                 return View(user);
             }
